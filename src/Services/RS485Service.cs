@@ -8,15 +8,22 @@ namespace MelbeRix.Services;
 public class RS485Service : IRS485Service, IDisposable
 {
     private SerialPort? _serialPort;
+    private NetworkSerialPort? _networkPort;
+    private string? _networkPortName;
     private readonly object _lock = new();
+
+    /// <summary>
+    /// HLP 回應框長度 (位元組)
+    /// </summary>
+    private const int ResponseLength = 9;
 
     /// <summary>
     /// 是否已連接到串口
     /// </summary>
-    public bool IsConnected => _serialPort?.IsOpen == true;
+    public bool IsConnected => _serialPort?.IsOpen == true || _networkPort?.IsOpen == true;
 
     /// <summary>
-    /// 連接到串口
+    /// 連接到串口；埠名含 "ser2net" (如 ser2net://HOST:PORT) 時經 TCP 連接遠端 ser2net
     /// </summary>
     public bool Connect(string portName = "/dev/cu.usbserial-AB0LDI12", int baudRate = 9600)
     {
@@ -30,6 +37,18 @@ public class RS485Service : IRS485Service, IDisposable
                 }
 
                 _serialPort?.Dispose();
+                _serialPort = null;
+                _networkPort?.Dispose();
+                _networkPort = null;
+
+                if (portName.Contains("ser2net"))
+                {
+                    var uri = new Uri(portName);
+                    _networkPortName = portName;
+                    _networkPort = new NetworkSerialPort(uri.Host, uri.Port);
+                    _networkPort.Open();
+                    return true;
+                }
 
                 _serialPort = new SerialPort
                 {
@@ -67,6 +86,8 @@ public class RS485Service : IRS485Service, IDisposable
             }
             _serialPort?.Dispose();
             _serialPort = null;
+            _networkPort?.Dispose();
+            _networkPort = null;
         }
     }
 
@@ -85,7 +106,7 @@ public class RS485Service : IRS485Service, IDisposable
     {
         lock (_lock)
         {
-            if (_serialPort?.IsOpen != true)
+            if (!IsConnected)
             {
                 throw new InvalidOperationException("Serial port is not connected");
             }
@@ -93,25 +114,34 @@ public class RS485Service : IRS485Service, IDisposable
             try
             {
                 // 發送指令
-                _serialPort.Write(command, 0, command.Length);
+                if (_networkPort != null)
+                {
+                    _networkPort.Write(command, 0, command.Length);
+                }
+                else
+                {
+                    _serialPort!.Write(command, 0, command.Length);
+                }
 
-                // 等待回應
-                _serialPort.ReadTimeout = timeoutMs;
+                // 等待回應：最多 timeoutMs 毫秒，收齊一個回應框即返回 (回應可能分段到達)
                 var response = new List<byte>();
+                var buffer = new byte[ResponseLength];
+                var deadline = Environment.TickCount64 + timeoutMs;
 
-                try
+                while (response.Count < ResponseLength && Environment.TickCount64 < deadline)
                 {
-                    // 簡單的回應讀取 (實際應用可能需要更複雜的協議處理)
-                    while (_serialPort.BytesToRead > 0)
+                    if ((_networkPort?.BytesToRead ?? _serialPort!.BytesToRead) == 0)
                     {
-                        response.Add((byte)_serialPort.ReadByte());
+                        Thread.Sleep(1);
+                        continue;
                     }
-                }
-                catch (TimeoutException)
-                {
-                    // 超時是正常的，可能設備沒有回應或回應已收到
+
+                    var count = ResponseLength - response.Count;
+                    var read = _networkPort?.Read(buffer, 0, count) ?? _serialPort!.Read(buffer, 0, count);
+                    response.AddRange(buffer.Take(read));
                 }
 
+                // 設備沒有回應時回傳空陣列
                 return response.ToArray();
             }
             catch (Exception ex)
@@ -132,7 +162,7 @@ public class RS485Service : IRS485Service, IDisposable
             return new
             {
                 isConnected = IsConnected,
-                portName = _serialPort?.PortName ?? "Not connected",
+                portName = _networkPort != null ? _networkPortName : _serialPort?.PortName ?? "Not connected",
                 baudRate = _serialPort?.BaudRate ?? 0,
                 availablePorts = GetAvailablePorts()
             };
