@@ -113,6 +113,7 @@ public class DeviceTests : IClassFixture<WebApplicationFactory<Program>>
         var data = await PostAsync("/api/parameters/1/value", new { Value = 1 });
         Assert.Equal("無回應", data.GetProperty("response").GetString());
         Assert.InRange(watch.ElapsedMilliseconds, 900, 5000);
+        Assert.Equal("Invalid response length", (await GetParameterAsync(1)).GetProperty("error").GetString());
 
         var missing = await _client.PostAsJsonAsync("/api/parameters/1/power", new { });
         Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
