@@ -31,15 +31,7 @@ public class RS485Service : IRS485Service, IDisposable
         {
             try
             {
-                if (_serialPort?.IsOpen == true)
-                {
-                    _serialPort.Close();
-                }
-
-                _serialPort?.Dispose();
-                _serialPort = null;
-                _networkPort?.Dispose();
-                _networkPort = null;
+                Disconnect();
 
                 if (portName.Contains("ser2net"))
                 {
