@@ -11,10 +11,12 @@ namespace MelbeRix.Tests;
 /// </summary>
 public class SystemTests : IClassFixture<WebApplicationFactory<Program>>
 {
+    private readonly WebApplicationFactory<Program> _factory;
     private readonly HttpClient _client;
 
     public SystemTests(WebApplicationFactory<Program> factory)
     {
+        _factory = factory;
         _client = factory.CreateClient();
     }
 
@@ -66,6 +68,14 @@ public class SystemTests : IClassFixture<WebApplicationFactory<Program>>
     [Fact]
     public async Task Start_LogsAndServes_RestartExitsProcess()
     {
+        var remote = await _factory.Server.SendAsync(context =>
+        {
+            context.Request.Method = "POST";
+            context.Request.Path = "/api/system/restart";
+            context.Connection.RemoteIpAddress = IPAddress.Parse("192.0.2.10");
+        });
+        Assert.Equal(403, remote.Response.StatusCode);
+
         var start = new ProcessStartInfo("dotnet", typeof(Program).Assembly.Location)
         {
             RedirectStandardOutput = true

@@ -1,3 +1,4 @@
+using System.Net;
 using Microsoft.AspNetCore.Mvc;
 
 namespace MelbeRix.Controllers;
@@ -19,11 +20,17 @@ public class SystemController : ControllerBase
     }
 
     /// <summary>
-    /// 系統重啟
+    /// 系統重啟（僅限本機呼叫）
     /// </summary>
     [HttpPost("restart")]
     public IActionResult Restart()
     {
+        var remote = HttpContext.Connection.RemoteIpAddress;
+        if (remote == null || !IPAddress.IsLoopback(remote))
+        {
+            return StatusCode(403, new { error = "Restart is only allowed from this machine" });
+        }
+
         _ = Task.Run(async () =>
         {
             await Task.Delay(1000);
