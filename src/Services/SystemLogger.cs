@@ -7,14 +7,6 @@ public class SystemLogger : ISystemLogger
 {
     public async Task LogAsync(string level, string message, object? details = null)
     {
-        var logEntry = new
-        {
-            timestamp = DateTime.Now,
-            level,
-            message,
-            details
-        };
-
         // 寫入 Console (實際應用可能需要檔案或資料庫記錄)
         Console.WriteLine($"[{level.ToUpper()}] {message}");
         
