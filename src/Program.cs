@@ -48,7 +48,7 @@ var logger = app.Services.GetRequiredService<ISystemLogger>();
 await logger.LogInfoAsync("Vellario Motion Backend 啟動", new {
     timestamp = DateTime.Now,
     environment = app.Environment.EnvironmentName,
-    urls = $"http://0.0.0.0:5174"
+    urls = "http://0.0.0.0:5174"
 });
 
 app.Run();
