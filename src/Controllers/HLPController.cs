@@ -110,7 +110,7 @@ public class HLPController : ControllerBase
     }
 
     /// <summary>
-    /// 設定參數女電源狀態
+    /// 設定參數的電源狀態
     /// </summary>
     [HttpPost("parameters/{parameterId}/power")]
     public async Task<ActionResult<CommandResponse>> SetParameterPower(int parameterId, [FromBody] PowerRequest request)
